@@ -56,9 +56,9 @@ namespace csvm1
 				// block.
 				string[] fileArray = Directory.GetFiles(ret, "*.vm", SearchOption.TopDirectoryOnly);
 				foreach (string file in fileArray) {
-					int i = file.IndexOf("\\",0);
+					int i = file.LastIndexOfAny(new char[] {'\\', '/'});
 					if (i < 0)
-						shortFileName = file.Substring(0,file.Length-2);
+						shortFileName = file.Substring(0,file.Length-3);
 					else
 						shortFileName = file.Substring(i+1,file.Length-i-4);
 					ProcessFile(file);
@@ -68,6 +68,8 @@ namespace csvm1
 				Console.WriteLine("{0} is not a valid file or directory.", ret);
 				Environment.Exit(-1);
 			}
+			// The error log is shared by all files, so it is closed once after the last one.
+			VirtualMachine.errorFile.Close();
 		}
 
 		static void ProcessFile(string file) {
@@ -77,8 +79,6 @@ namespace csvm1
 
 			Console.WriteLine("Press return to exit\n");
 			string dummy = Console.ReadLine();
-			// The error log is closed after the first file, so any later write to it throws.
-			VirtualMachine.errorFile.Close();
 		}
 	}
 }

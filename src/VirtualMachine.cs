@@ -106,13 +106,13 @@ namespace csvm1
 			// file.
 			arg1 = null;
 			arg2 = null;
+			// Each file's lines count from 1 in the debug comments and the error log.
+			lineNo = 0;
 
 			if (Program.printDebug)
 				outFile.WriteLine("// Processing file {0}; short file name = {1}", inFileName,shortFileName);
 
 			while ((line = file.ReadLine()) != null)  {
-				// lineNo is never reset, so with a folder the numbers in the error log keep
-				// counting across files.
 				lineNo++;
 				if (Program.printDebug)
 					outFile.WriteLine("// Line {0}: {1}", lineNo, line);
