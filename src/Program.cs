@@ -41,15 +41,16 @@ namespace csvm1
 			if (File.Exists(ret)) {
 				// Drops the three-character ".vm" extension to name the output file and the
 				// statics.
-				shortFileName = ret.Substring(0,ret.Length - 3);
+				int pos = ret.LastIndexOfAny(new char[] {'\\', '/'});
+				shortFileName = ret.Substring(pos+1,ret.Length-pos-4);
 				progOutFile = new StreamWriter(shortFileName + ".asm");
 				vm = new VirtualMachine();
 				vm.WriteInit();
 				ProcessFile(ret);
 				progOutFile.Close();
 			} else if (Directory.Exists(ret)) {
-				int pos = ret.LastIndexOf("\\",0);
-				progOutFile = new StreamWriter(ret.Substring(pos+1) + ".asm");
+				int pos = ret.TrimEnd('\\', '/').LastIndexOfAny(new char[] {'\\', '/'});
+				progOutFile = new StreamWriter(ret.TrimEnd('\\', '/').Substring(pos+1) + ".asm");
 				vm = new VirtualMachine();
 				vm.WriteInit();
 				// Only top-level .vm files are read, all into one output file after a single init

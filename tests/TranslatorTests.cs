@@ -62,6 +62,9 @@ namespace csvm1.Tests
 			Assert.Equal(new short[] { 31, 78, 113, -10 }, ram[256..260]);
 			Assert.Equal(new short[] { 10, 21, 3030, 3040, 32, 46, 36 },
 				new[] { ram[302], ram[401], ram[3], ram[4], ram[3032], ram[3046], ram[11] });
+			// A file in another folder names its statics and its .asm by its bare name.
+			Translate("in/St.vm\nN\nN\n\n", "in/St.vm", "push constant 4\npop static 1");
+			Assert.Contains("@St.1", Read("St.asm"));
 		}
 
 		[Fact]
