@@ -79,7 +79,7 @@ namespace csvm1
 			vm.vmTranslate(file);
 
 			Console.WriteLine("Press return to exit\n");
-			string dummy = Console.ReadLine();
+			Console.ReadLine();
 		}
 	}
 }

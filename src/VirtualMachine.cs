@@ -332,7 +332,7 @@ namespace csvm1
 					case "static":
 						// Static names are prefixed with the file name, so each file gets its own
 						// statics, e.g. Foo.3.
-						outFile.WriteLine("@" + filename.Substring(0,filename.Length) + "." + arg2);
+						outFile.WriteLine("@" + filename + "." + arg2);
 						outFile.WriteLine("D=M");
 						WritePushD();
 						break;			
@@ -379,7 +379,7 @@ namespace csvm1
 						break;
 					case "static":
 						WritePopD();
-						outFile.WriteLine("@" + filename.Substring(0,filename.Length) + "." + arg2);
+						outFile.WriteLine("@" + filename + "." + arg2);
 						outFile.WriteLine("M=D");
 						break;
 					case "local":
