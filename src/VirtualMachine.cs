@@ -562,8 +562,8 @@ namespace csvm1
 			outFile.WriteLine("D=M");
 			outFile.WriteLine("@SP");
 			outFile.WriteLine("M=D");
-			// RAM 14 is R14, which holds the return address saved above.
-			outFile.WriteLine("@14");
+			// R14 holds the return address saved above.
+			outFile.WriteLine("@R14");
 			outFile.WriteLine("A=M");
 			outFile.WriteLine("0;JMP");
 
